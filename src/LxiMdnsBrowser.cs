@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
+using Makaretu.Dns;
 
 namespace Agilent.TMFramework.Connectivity.MdnsBrowser
 {
@@ -108,12 +111,25 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         private static uint s_browseMacAddressLength;
         private static byte[] s_browseMacAddress;
         /// <summary>
-        /// Once this is set it is never cleared here, so a browse loop that reads BrowseStopNow
-        /// stays stopped even after a new subscriber arrives.
+        /// Set to stop the browse; cleared when AdapterAddressChangeEvent starts a new one.
         /// </summary>
         private static bool s_browseStopNow;
         private static Thread s_browseReplyWorkerThread;
         private static bool s_adapterWasDeleted;
+        private static readonly object s_browseLock = new object();
+        /// <summary>
+        /// The services reported as added and not yet removed, by their full DNS name.
+        /// </summary>
+        private static readonly Dictionary<string, LxiMdnsService> s_reportedServices = new Dictionary<string, LxiMdnsService>();
+        private static readonly Dictionary<LxiMdnsServiceType, DomainName> s_serviceTypeNames = new Dictionary<LxiMdnsServiceType, DomainName>
+        {
+            { LxiMdnsServiceType.Lxi, new DomainName("_lxi._tcp.local") },
+            { LxiMdnsServiceType.Http, new DomainName("_http._tcp.local") },
+            { LxiMdnsServiceType.ScpiRaw, new DomainName("_scpi-raw._tcp.local") },
+            { LxiMdnsServiceType.ScpiTelnet, new DomainName("_scpi-telnet._tcp.local") },
+            { LxiMdnsServiceType.Vxi11, new DomainName("_vxi-11._tcp.local") },
+            { LxiMdnsServiceType.HISlip, new DomainName("_hislip._tcp.local") },
+        };
 
         static LxiMdnsBrowser()
         {
@@ -137,7 +153,149 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         /// </summary>
         internal static void AdapterAddressChangeEvent(object sender, EventArgs args)
         {
+            lock (s_browseLock)
+            {
+                // A browse that still runs is restarted; after a stop the services are heard anew.
+                bool restart = s_browseReplyWorkerThread != null && !s_browseStopNow;
+                s_browseStopNow = true;
+                if (s_browseReplyWorkerThread != null)
+                {
+                    s_browseReplyWorkerThread.Join();
+                    s_browseReplyWorkerThread = null;
+                }
+                if (s_lxiMdnsServiceChanged == null)
+                {
+                    return;
+                }
+                NetworkInterface adapter = null;
+                if (s_browseMacAddress != null && s_browseMacAddressLength != 0)
+                {
+                    PhysicalAddress macAddress = new PhysicalAddress(s_browseMacAddress);
+                    adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(
+                        nic => nic.OperationalStatus == OperationalStatus.Up && nic.GetPhysicalAddress().Equals(macAddress));
+                    if (adapter == null)
+                    {
+                        if (!s_adapterWasDeleted)
+                        {
+                            s_adapterWasDeleted = true;
+                            OnLxiMdnsServiceChanged(new LxiMdnsServiceChangedEventArgs(false, 0, LxiMdnsError.BadInterfaceIndex, null));
+                        }
+                        return;
+                    }
+                }
+                if (!restart)
+                {
+                    s_reportedServices.Clear();
+                }
+                s_adapterWasDeleted = false;
+                s_browseStopNow = false;
+                s_browseReplyWorkerThread = new Thread(BrowseReplyWorker);
+                s_browseReplyWorkerThread.IsBackground = true;
+                s_browseReplyWorkerThread.Start(adapter);
+            }
+        }
 
+        /// <summary>
+        /// Browses for the configured service types on the given adapter, or on all adapters when it
+        /// is null, asking again at intervals until BrowseStopNow is set.
+        /// </summary>
+        private static void BrowseReplyWorker(object adapter)
+        {
+            NetworkInterface chosen = (NetworkInterface)adapter;
+            int adapterIndex = chosen == null ? 0 : chosen.GetIPProperties().GetIPv4Properties().Index;
+            Dictionary<LxiMdnsServiceType, DomainName> types = s_serviceTypeNames
+                .Where(type => s_browseServiceTypes == LxiMdnsServiceType.None || (s_browseServiceTypes & type.Key) != 0)
+                .ToDictionary(type => type.Key, type => type.Value);
+            using (MulticastService mdns = new MulticastService(chosen == null ? null : nics => nics.Where(nic => nic.Id == chosen.Id)))
+            {
+                mdns.AnswerReceived += (sender, args) => OnBrowseReply(args.Message, types, adapterIndex);
+                mdns.Start();
+                while (!BrowseStopNow)
+                {
+                    foreach (DomainName name in types.Values)
+                    {
+                        mdns.SendQuery(name, DnsClass.IN, DnsType.PTR);
+                    }
+                    for (int wait = 0; wait < 20 && !BrowseStopNow; wait++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+                mdns.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Reports each browsed service instance that a reply adds, once, and each that a goodbye
+        /// (TTL 0) removes, once.
+        /// </summary>
+        private static void OnBrowseReply(Message message, Dictionary<LxiMdnsServiceType, DomainName> types, int adapterIndex)
+        {
+            List<ResourceRecord> records = message.Answers.Concat(message.AdditionalRecords).ToList();
+            foreach (PTRRecord pointer in records.OfType<PTRRecord>())
+            {
+                KeyValuePair<LxiMdnsServiceType, DomainName> type = types.FirstOrDefault(pair => pair.Value.Equals(pointer.Name));
+                string fullDnsName = pointer.DomainName.ToString();
+                bool added = pointer.TTL > TimeSpan.Zero;
+                LxiMdnsService service;
+                lock (s_reportedServices)
+                {
+                    if (type.Value == null || BrowseStopNow || added == s_reportedServices.ContainsKey(fullDnsName))
+                    {
+                        continue;
+                    }
+                    if (added)
+                    {
+                        service = ReadService(pointer, type.Key, records);
+                        if (service == null)
+                        {
+                            continue;
+                        }
+                        s_reportedServices.Add(fullDnsName, service);
+                    }
+                    else
+                    {
+                        s_reportedServices.Remove(fullDnsName, out service);
+                    }
+                }
+                OnLxiMdnsServiceChanged(new LxiMdnsServiceChangedEventArgs(added, adapterIndex, LxiMdnsError.NoError, service));
+            }
+        }
+
+        /// <summary>
+        /// Fills a service from the SRV, TXT and address records sent with its PTR record, or returns
+        /// null while its SRV or address record is missing.
+        /// </summary>
+        private static LxiMdnsService ReadService(PTRRecord pointer, LxiMdnsServiceType type, List<ResourceRecord> records)
+        {
+            SRVRecord server = records.OfType<SRVRecord>().FirstOrDefault(record => record.Name.Equals(pointer.DomainName));
+            AddressRecord address = server == null ? null :
+                records.OfType<AddressRecord>().FirstOrDefault(record => record.Name.Equals(server.Target));
+            if (address == null)
+            {
+                return null;
+            }
+            LxiMdnsService service = new LxiMdnsService();
+            service.ServiceName = pointer.DomainName.Labels[0];
+            service.ServiceType = type;
+            service.FullDnsName = pointer.DomainName.ToString();
+            service.Domain = pointer.Name.Parent().Parent().ToString();
+            service.Port = server.Port;
+            service.HostName = server.Target.ToString();
+            service.HostIpAddress = address.Address.ToString();
+            TXTRecord text = records.OfType<TXTRecord>().FirstOrDefault(record => record.Name.Equals(pointer.DomainName));
+            foreach (string field in text == null ? new List<string>() : text.Strings)
+            {
+                int equals = field.IndexOf('=');
+                if (equals >= 0)
+                {
+                    LxiMdnsTxtField txtField = new LxiMdnsTxtField();
+                    txtField.Key = field.Substring(0, equals);
+                    txtField.Value = field.Substring(equals + 1);
+                    service.TxtFields.Add(txtField);
+                }
+            }
+            return service;
         }
 
         internal static bool BrowseStopNow
@@ -174,7 +332,16 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
             {
                 // Combining delegates with += and -= on a static field without a lock is not
                 // atomic when add and remove run on different threads.
+                bool first = s_lxiMdnsServiceChanged == null;
                 s_lxiMdnsServiceChanged += value;
+                // The first handler starts discovery and has it follow the adapters' changes; on
+                // Linux a link that goes down or up is told only as a change of availability.
+                if (first)
+                {
+                    NetworkChange.NetworkAddressChanged += AdapterAddressChangeEvent;
+                    NetworkChange.NetworkAvailabilityChanged += AdapterAddressChangeEvent;
+                    AdapterAddressChangeEvent(null, EventArgs.Empty);
+                }
             }
             remove
             {
@@ -185,6 +352,8 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
                 if (s_lxiMdnsServiceChanged == null)
                 {
                     s_browseStopNow = true;
+                    NetworkChange.NetworkAddressChanged -= AdapterAddressChangeEvent;
+                    NetworkChange.NetworkAvailabilityChanged -= AdapterAddressChangeEvent;
                     unsafe
                     {
                         if (s_firstBrowseService != null)
