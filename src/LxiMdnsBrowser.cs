@@ -240,6 +240,8 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
                 LxiMdnsService service;
                 lock (s_reportedServices)
                 {
+                    // Skips types not browsed, a stopping browse, and a service already added, or
+                    // never added, before.
                     if (type.Value == null || BrowseStopNow || added == s_reportedServices.ContainsKey(fullDnsName))
                     {
                         continue;

@@ -158,8 +158,14 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser.Tests
                 LxiMdnsBrowser.LxiMdnsServiceChanged += OnChanged;
                 Assert.True(Next().Added);
                 Process.Start("ip", "link set lxi0 down").WaitForExit();
-                Assert.Equal(LxiMdnsError.BadInterfaceIndex, Next().Error);
-                Process.Start("ip", "link set lxi0 up").WaitForExit();
+                try
+                {
+                    Assert.Equal(LxiMdnsError.BadInterfaceIndex, Next().Error);
+                }
+                finally
+                {
+                    Process.Start("ip", "link set lxi0 up").WaitForExit();
+                }
                 LxiMdnsServiceChangedEventArgs back = Next();
                 Assert.Equal("scope6", back.Service.ServiceName);
                 Assert.Equal(Lxi0Index(), back.AdapterIndex);
