@@ -117,6 +117,7 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         private static Thread s_browseReplyWorkerThread;
         private static bool s_adapterWasDeleted;
         private static readonly object s_browseLock = new object();
+        private static readonly object s_lxiMdnsServiceChangedLock = new object();
         /// <summary>
         /// The services reported as added and not yet removed, by their full DNS name.
         /// </summary>
@@ -332,10 +333,14 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         {
             add
             {
-                // Combining delegates with += and -= on a static field without a lock is not
-                // atomic when add and remove run on different threads.
-                bool first = s_lxiMdnsServiceChanged == null;
-                s_lxiMdnsServiceChanged += value;
+                // Combining delegates with += and -= on a static field takes a lock of its own, so
+                // that add and remove on different threads lose no handler; nothing waits inside it.
+                bool first;
+                lock (s_lxiMdnsServiceChangedLock)
+                {
+                    first = s_lxiMdnsServiceChanged == null;
+                    s_lxiMdnsServiceChanged += value;
+                }
                 // The first handler starts discovery and has it follow the adapters' changes; on
                 // Linux a link that goes down or up is told only as a change of availability.
                 if (first)
@@ -347,22 +352,25 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
             }
             remove
             {
-                s_lxiMdnsServiceChanged -= value;
-                // Removing the last handler stops discovery. It sets the stop flag first, then
-                // frees the native browse list once and clears both ends, so a second removal
-                // skips the destroy call.
-                if (s_lxiMdnsServiceChanged == null)
+                lock (s_lxiMdnsServiceChangedLock)
                 {
-                    s_browseStopNow = true;
-                    NetworkChange.NetworkAddressChanged -= AdapterAddressChangeEvent;
-                    NetworkChange.NetworkAvailabilityChanged -= AdapterAddressChangeEvent;
-                    unsafe
+                    s_lxiMdnsServiceChanged -= value;
+                    // Removing the last handler stops discovery. It sets the stop flag first, then
+                    // frees the native browse list once and clears both ends, so a second removal
+                    // skips the destroy call.
+                    if (s_lxiMdnsServiceChanged == null)
                     {
-                        if (s_firstBrowseService != null)
+                        s_browseStopNow = true;
+                        NetworkChange.NetworkAddressChanged -= AdapterAddressChangeEvent;
+                        NetworkChange.NetworkAvailabilityChanged -= AdapterAddressChangeEvent;
+                        unsafe
                         {
-                            NativeMethods.LxiMdnsServiceListElementDestroy(s_firstBrowseService);
-                            s_firstBrowseService = null;
-                            s_lastBrowseService = null;
+                            if (s_firstBrowseService != null)
+                            {
+                                NativeMethods.LxiMdnsServiceListElementDestroy(s_firstBrowseService);
+                                s_firstBrowseService = null;
+                                s_lastBrowseService = null;
+                            }
                         }
                     }
                 }
@@ -376,11 +384,12 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         /// <param name="args">The event arguments.</param>
         public static void raise_LxiMdnsServiceChanged(object sender, LxiMdnsServiceChangedEventArgs args)
         {
-            // Copying the delegate into a local before the null check would keep a handler removed
-            // on another thread between the check and the call from turning into a null reference.
-            if (s_lxiMdnsServiceChanged != null)
+            // The delegate is copied into a local before the null check, so that a handler removed
+            // on another thread between the check and the call cannot turn into a null reference.
+            EventHandler<LxiMdnsServiceChangedEventArgs> handler = s_lxiMdnsServiceChanged;
+            if (handler != null)
             {
-                s_lxiMdnsServiceChanged(sender, args);
+                handler(sender, args);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using LxiStubs;
 using Xunit;
 
@@ -63,6 +64,34 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser.Tests
             LxiMdnsBrowser.LxiMdnsServiceChanged -= second;
             Assert.Same(this, secondSender);
             Assert.Same(sent, Next());
+        }
+
+        [Fact]
+        public void SubscribersAddedAndRemovedTogetherAreNoneLost()
+        {
+            int calls = 0;
+            EventHandler<LxiMdnsServiceChangedEventArgs> handler = (sender, args) => Interlocked.Increment(ref calls);
+            // Two threads, started together, each add or remove the handler 2000 times.
+            Action<Action> onTwoThreads = change =>
+            {
+                Barrier barrier = new Barrier(2);
+                Action repeat = () =>
+                {
+                    barrier.SignalAndWait();
+                    for (int index = 0; index < 2000; index++)
+                    {
+                        change();
+                    }
+                };
+                Task.WaitAll(Task.Run(repeat), Task.Run(repeat));
+            };
+            LxiMdnsBrowser.LxiMdnsServiceChanged += OnChanged;
+            onTwoThreads(() => LxiMdnsBrowser.LxiMdnsServiceChanged += handler);
+            LxiMdnsBrowser.raise_LxiMdnsServiceChanged(null, null);
+            Assert.Equal(4000, calls);
+            onTwoThreads(() => LxiMdnsBrowser.LxiMdnsServiceChanged -= handler);
+            LxiMdnsBrowser.raise_LxiMdnsServiceChanged(null, null);
+            Assert.Equal(4000, calls);
         }
 
         [Fact]
