@@ -150,7 +150,7 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
 
         /// <summary>
         /// Responds to mDNS adapter address change events in order to
-        /// start, restart, or stop mDDS service discovery.
+        /// start, restart, or stop mDNS service discovery.
         /// </summary>
         internal static void AdapterAddressChangeEvent(object sender, EventArgs args)
         {

@@ -5,7 +5,7 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
 {
     /// <summary>
     /// Provides information about an instrument that publishes LXI mDNS service records
-    /// and has TCP or UDP ports open for ingoming connections.
+    /// and has TCP or UDP ports open for incoming connections.
     /// </summary>
     public class LxiMdnsService
     {
