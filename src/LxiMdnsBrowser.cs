@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 using Makaretu.Dns;
