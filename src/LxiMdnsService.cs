@@ -186,14 +186,14 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         /// <param name="adapterIndex">The added or removed mDNS service index.</param>
         /// <param name="error">The LXI mDNS error if any.</param>
         /// <param name="service">The LXI mDNS service.</param>
-        public LxiMdnsServiceChangedEventArgs(bool added, int adapterIndex, LxiMdnsError error, LxiMdnsService service) : base()
+        public LxiMdnsServiceChangedEventArgs(bool added, int adapterIndex, LxiMdnsError error, LxiMdnsService service)
         {
             // The arguments are stored as given, with no null check, so Service can be null when a
             // caller passes null, for example alongside an error.
-            this.m_added = added;
-            this.m_adapterIndex = adapterIndex;
-            this.m_error = error;
-            this.m_service = service;
+            m_added = added;
+            m_adapterIndex = adapterIndex;
+            m_error = error;
+            m_service = service;
         }
 
         /// <summary>
