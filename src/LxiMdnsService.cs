@@ -183,7 +183,7 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         /// Constructs a new LxiMdnsServiceChangedEventArgs.
         /// </summary>
         /// <param name="added">The LXI mDNS service is added or removed.</param>
-        /// <param name="adapterIndex">The added or removed mDNS service index.</param>
+        /// <param name="adapterIndex">The DNS-SD adapter index of the added or removed service.</param>
         /// <param name="error">The LXI mDNS error if any.</param>
         /// <param name="service">The LXI mDNS service.</param>
         public LxiMdnsServiceChangedEventArgs(bool added, int adapterIndex, LxiMdnsError error, LxiMdnsService service)
