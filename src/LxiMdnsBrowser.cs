@@ -52,9 +52,9 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         /// Each type takes its own bit, so several types combine with bitwise OR; for example Lxi |
         /// Http is 0x006.
         /// </summary>
-        HISlip = 0x0080,
-        ScpiRawControl = 0x0040,
-        Vxi11 = 0x20,
+        HISlip = 0x080,
+        ScpiRawControl = 0x040,
+        Vxi11 = 0x020,
         ScpiTelnet = 0x010,
         ScpiRaw = 0x008,
         Http = 0x004,
